@@ -87,7 +87,7 @@ namespace Mods {
             return r;
         }
 
-        private static bool lzma(this byte[] bytes) { return bytes.Length >= 5 && (bytes[0] == (byte)0x5D && bytes[1] == 0 && bytes[1] == 0 && bytes[3] == 0 && bytes[4] == 1); } //5 bytes -> 93 0 0 0 1
+        private static bool lzma(this byte[] bytes) { return bytes.Length >= 5 && (bytes[0] == (byte)0x5D && bytes[1] == 0 && bytes[2] == 0 && bytes[3] == 0 && bytes[4] == 1); } //5 bytes -> 93 0 0 0 1
 
         public static IEnumerable<FileConverter> getAll() {
             return AppDomain.CurrentDomain.GetAssemblies().SelectMany(x => x.GetTypes()).Where(x => typeof(FileConverter).IsAssignableFrom(x) && !x.IsInterface && !x.IsAbstract).Select<Type, object>(Activator.CreateInstance).OfType<FileConverter>();
