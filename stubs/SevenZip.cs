@@ -27,15 +27,14 @@ namespace SevenZip.Compression.LZMA {
             if (lc != 3 || lp != 0 || pb != 2) { throw new ArgumentException("lc, lp and pb must be 3, 0 and 2"); }
         }
 
-        LzmaEncoderProperties Properties { get { return new LzmaEncoderProperties(false, dictionarySize, numFastBytes); } }
-
+        // The 5 property bytes: lc, lp and pb in one byte, then the dictionary size, little-endian.
         public void WriteCoderProperties(Stream outStream) {
-            byte[] b = new LzmaStream(Properties, false, Stream.Null).Properties;
-            outStream.Write(b, 0, b.Length);
+            outStream.WriteByte((byte)((pb * 5 + lp) * 9 + lc));
+            for (int i = 0; i < 4; i++) { outStream.WriteByte((byte)(dictionarySize >> (8 * i))); }
         }
 
         public void Code(Stream inStream, Stream outStream, long inSize, long outSize, object progress) {
-            LzmaStream lzma = new LzmaStream(Properties, false, outStream);
+            LzmaStream lzma = new LzmaStream(new LzmaEncoderProperties(false, dictionarySize, numFastBytes), false, outStream);
             inStream.CopyTo(lzma);
             lzma.Dispose(); // writes what the coder still holds; outStream stays open
         }
