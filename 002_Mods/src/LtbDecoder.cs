@@ -19,6 +19,7 @@ namespace Mods {
             public int[][] bones; public uint[] map; public ushort[] tris;
         }
         private class Piece { public string name; public float[] dists; public Lod[] lods; }
+        private class Socket { public uint parent; public string name; public float[] quat, pos, scale; }
         private class Anim { public string name; public float[] dims; public uint interp; public uint[] times; public string[] cmds; public float[][][] pos, rot; }
 
         public static bool ltb2lta(this Stream sin, Stream sout) {
@@ -44,6 +45,10 @@ namespace Mods {
                 for (uint i = reader.ReadUInt32(); i > 1; i--) { childmodels.Add(reader.str()); } // the first child model is the model itself
                 Anim[] anims = new Anim[reader.ReadUInt32()];
                 for (int i = 0; i < anims.Length; i++) { anims[i] = reader.anim(nodes.Count); }
+                Socket[] sockets = new Socket[reader.ReadUInt32()];
+                for (int i = 0; i < sockets.Length; i++) {
+                    sockets[i] = new Socket { parent = reader.ReadUInt32(), name = reader.str(), quat = reader.floats(4), pos = reader.floats(3), scale = reader.floats(3) };
+                }
 
                 Lta w = new Lta(sout);
                 w.open("lt-model-0").open("on-load-cmds").open("");
@@ -59,11 +64,9 @@ namespace Mods {
                     w.open("create-lod-group " + q(p.name)).line("(lod-dists " + vec(p.dists) + ")").line("(shapes (" + string.Join(" ", p.lods.Select(x => q(x.name))) + "))").close();
                 }
                 w.close().close().open("add-sockets");
-                for (uint i = reader.ReadUInt32(); i > 0; i--) {
-                    uint parent = reader.ReadUInt32();
-                    w.open("socket " + q(reader.str())).line("(parent " + q(nodes[(int)parent].name) + ")");
-                    float[] quat = reader.floats(4);
-                    w.line("(pos " + vec(reader.floats(3)) + ")").line("(quat " + vec(quat) + ")").line("(scale " + vec(reader.floats(3)) + ")").close();
+                foreach (Socket k in sockets) {
+                    w.open("socket " + q(k.name)).line("(parent " + q(nodes[(int)k.parent].name) + ")");
+                    w.line("(pos " + vec(k.pos) + ")").line("(quat " + vec(k.quat) + ")").line("(scale " + vec(k.scale) + ")").close();
                 }
                 w.close().open("add-childmodels").open("");
                 foreach (string c in childmodels) { w.line("(child-model (filename " + q(c) + "))"); }
