@@ -15,7 +15,8 @@ namespace Tools {
   {
     /// <summary>
     /// Only existing paths are counted. A file counts once, and a folder counts every file beneath
-    /// it at any depth. Anything else, such as a "/d" switch, is skipped. Returns {succeeded,
+    /// it at any depth, up to a subfolder that cannot be listed. Anything else, such as a "/d"
+    /// switch, is skipped. Returns {succeeded,
     /// attempted}.
     /// </summary>
     public static int[] all(this string[] args, Type type) {
@@ -31,10 +32,10 @@ namespace Tools {
         }
         else
         if (Directory.Exists(file))
-          foreach(string subfile in Directory.EnumerateFiles(file, "*", SearchOption.AllDirectories)) {
+          try { foreach(string subfile in Directory.EnumerateFiles(file, "*", SearchOption.AllDirectories)) {
             done += mods(subfile, type) ? 1 : 0;
             all += 1;
-          }
+          } } catch {}
 
       return new int[] {done, all};
     }
@@ -55,6 +56,8 @@ namespace Tools {
       if (!File.Exists(file)) return result;
       // The read handle shares ReadWrite so the same path can be reopened below for writing while
       // it is still open, because Compress and Decompress overwrite the source file in place.
+      // A file that cannot be opened, read or written counts as failed.
+      try {
       using (Stream fs = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
       using (Stream ms = new MemoryStream()) {
         if (type == Type.Convert)
@@ -72,7 +75,7 @@ namespace Tools {
           : Mods.extends.Compress(fs, ms);
           if (result = done) ms.CopyTo(new FileStream(file, FileMode.Create, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete), true);
         }
-      } return result;
+      } } catch { result = false; } return result;
     }
 
     public static void CopyTo(this Stream sin, Stream sout, bool bclose) {

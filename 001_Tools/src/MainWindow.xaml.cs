@@ -97,6 +97,8 @@ namespace Tools {
           ? Type.Decompress : xCompress.IsChecked ?? true
           ? Type.Compress
         : Type.Null;
+        // The drop data is only valid during the drop, so the paths are read here.
+        string[] files = (string[])e.Data.GetData(DataFormats.FileDrop);
         Task.Run(() => {
           isWorking = true;
 
@@ -104,7 +106,7 @@ namespace Tools {
           // Dispatcher.Invoke.
           frTools.Dispatcher.Invoke(new StatusWorkCallback(this.StatusWork), new object[]{Cursors.Wait});
           status.Dispatcher.Invoke(new StatusCallback(this.StatusText), "Start...");
-          int[] count = ((string[])e.Data.GetData(DataFormats.FileDrop)).all(type);
+          int[] count = files.all(type);
           status.Dispatcher.Invoke(new StatusCallback(this.StatusText), string.Format("Done: {0}/{1}", count[0], count[1]));
           frTools.Dispatcher.Invoke(new StatusWorkCallback(this.StatusWork), new object[]{Cursors.Hand});
           // isWorking clears before the pause, so a new drop is accepted while "Done" is still

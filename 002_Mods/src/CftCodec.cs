@@ -49,7 +49,7 @@ namespace Mods {
             writer.Write(BitConverter.GetBytes(0));
             writer.Write(BitConverter.GetBytes(0));
 
-            while ((row = reader.csv(',')) != null && ++cRow > 0) {
+            while ((row = reader.csv(delimiter)) != null && ++cRow > 0) {
                 cCol = 0; // rows starts with index
                 if (cRow == 2) {
                     while (writer.BaseStream.Position < offset.columnType) { writer.Write(crypt((byte)0)); }

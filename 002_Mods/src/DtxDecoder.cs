@@ -90,7 +90,7 @@ namespace Mods {
                                 cQ = Rgba(0, 0, 0); break;
                         }
                     }
-                    img.SetPixel((x * 4) + ii, (y * 4) + i, cQ);
+                    if ((x * 4) + ii < img.Width && (y * 4) + i < img.Height) { img.SetPixel((x * 4) + ii, (y * 4) + i, cQ); }
                 }
             }
         }
@@ -114,7 +114,7 @@ namespace Mods {
                         case 3:
                             cQ = Rgba((byte)((c0[0] + 2 * c1[0]) / 3), (byte)((c0[1] + 2 * c1[1]) / 3), (byte)((c0[2] + 2 * c1[2]) / 3), Convert8BitTo4Bit(lAlpha[(4 * i + ii) / 2])[(4 * i + ii) % 2]); break;
                     }
-                    img.SetPixel((x * 4) + ii, (y * 4) + i, cQ);
+                    if ((x * 4) + ii < img.Width && (y * 4) + i < img.Height) { img.SetPixel((x * 4) + ii, (y * 4) + i, cQ); }
                 }
             }
         }
@@ -178,7 +178,7 @@ namespace Mods {
                                 (byte)((c0b + 2 * c1b) / 3),
                                 pixelAlpha); break;
                     }
-                    if ((x * 4) + ii < width) { img.SetPixel((x * 4) + ii, (y * 4) + i, cR); }
+                    if ((x * 4) + ii < width && (y * 4) + i < img.Height) { img.SetPixel((x * 4) + ii, (y * 4) + i, cR); }
                 }
             }
         }

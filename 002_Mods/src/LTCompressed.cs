@@ -57,7 +57,7 @@ namespace Mods {
                 }
                 if (file_ver_check != LTDefine.CURR_FILE_VERSION) {
                     // バージョンチェックエラー
-                    return;
+                    throw new InvalidDataException("file version " + file_ver_check);
                 }
 
                 decSpanLen = 0;

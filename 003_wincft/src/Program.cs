@@ -3,6 +3,7 @@ using System.IO;
 using System.Text;
 using System.Collections.Generic;
 using System.Linq;
+using System.Globalization;
 
 namespace win_cft
 {
@@ -129,10 +130,9 @@ namespace win_cft
                             continue;
                         case 4:
                         case 5:
-                            // Single values are written with the current culture's default format.
-                            // Where the decimal separator is a comma, the value gets split into
-                            // two cells when the CSV is read back.
-                            outputFileWriter.Write(",{0}", tempDataBinary.ReadSingle());
+                            // Single values are written with a decimal point whatever the culture,
+                            // so a decimal comma can't split one into two cells.
+                            outputFileWriter.Write(",{0}", tempDataBinary.ReadSingle().ToString(CultureInfo.InvariantCulture));
                             continue;
                     }
                 }
@@ -257,7 +257,7 @@ namespace win_cft
                             continue;
                         case 4:
                         case 5:
-                            outputDataBinary.Write(float.Parse(inputData[row][tab + 1]));
+                            outputDataBinary.Write(float.Parse(inputData[row][tab + 1], CultureInfo.InvariantCulture));
                             continue;
                     }
                 }
@@ -287,9 +287,9 @@ namespace win_cft
         /// <param name="initialDate">初始数据</param>
         public static void GetEscapeData(ref string initialDate)
         {
-            if (initialDate.Contains(',') || initialDate.Contains('\"') || initialDate.Contains('\n'))
+            if (initialDate.Contains(',') || initialDate.Contains('\"') || initialDate.Contains('\r') || initialDate.Contains('\n'))
             {
-                // Fields with a comma, quote or LF are quoted, and inner quotes are doubled. This
+                // Fields with a comma, quote, CR or LF are quoted, and inner quotes are doubled. This
                 // matches what AddNewDataLine and GetHandleData undo on import.
                 initialDate = string.Format("\"{0}\"", initialDate.Replace("\"", "\"\""));
             }
@@ -360,10 +360,10 @@ namespace win_cft
                     if (win_cft.Program.IfOddStartQuota(dataArray[i]))
                     {
                         //若单元检测符合带转义字符单元
-                        if (win_cft.Program.IfOddEndQuota(dataArray[i]))
+                        if (win_cft.Program.IfOddEndQuota(dataArray[i].Substring(1)))
                         {
-                            // A cell such as "x" opens and closes in one piece. A lone " counts as
-                            // both start and end here, so it is unquoted to an empty string.
+                            // A cell such as "x" opens and closes in one piece. The opening quote
+                            // can't close it too, so a lone " or """ piece is joined to the next.
                             list.Add(GetHandleData(dataArray[i]));//加入数据
                             tempStatus = false;//设置为没有暂存数据
                         }

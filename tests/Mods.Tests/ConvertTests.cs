@@ -54,6 +54,9 @@ namespace Mods.Tests {
             byte[] ltc = Convert(new byte[0], ".lta", ".ltc");
             Assert.NotEmpty(ltc);
             Assert.Empty(Convert(ltc, ".ltc", ".lta"));
+            // another file version is refused
+            ltc[3] ^= 1;
+            Assert.Throws<InvalidDataException>(() => Convert(ltc, ".ltc", null));
         }
 
         [Fact]

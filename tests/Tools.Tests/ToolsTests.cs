@@ -79,6 +79,13 @@ namespace Tools.Tests {
             Assert.Equal(new[] { 1, 1 }, new[] { dxt1 }.all(Type.Compress));
             using (Bitmap img = View(dxt1)) { Assert.Equal(Color.FromArgb(255, 0, 0, 255), img.GetPixel(0, 3)); }
 
+            // DXT1, DXT3 and DXT5 blocks are cut off at an edge that is not a multiple of four
+            string edge = Path.Combine(dir, "edge.dtx");
+            foreach (byte type in new byte[] { 4, 5, 6 }) {
+                File.WriteAllBytes(edge, Dtx(type, 5, 2, new byte[2 * 16]));
+                using (Bitmap img = View(edge)) { Assert.Equal(new Size(5, 2), img.Size); }
+            }
+
             Assert.Null(Path.Combine(dir, "missing.dtx").dtx());
             Directory.Delete(dir, true);
         }
