@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Globalization;
 using System.Text.RegularExpressions;
 using System.Collections.Generic;
 
@@ -85,7 +86,7 @@ namespace Mods {
                         } else if (ct == 2 || ct == 3) { //int,bool32
                             writer.Write(crypt(BitConverter.GetBytes(Convert.ToInt32(cell))));
                         } else if (ct == 4 || ct == 5) { //float
-                            writer.Write(crypt(BitConverter.GetBytes(Convert.ToSingle(cell))));
+                            writer.Write(crypt(BitConverter.GetBytes(Convert.ToSingle(cell, CultureInfo.InvariantCulture))));
                         }
                     }
                 }
@@ -185,7 +186,7 @@ namespace Mods {
                         } else if (T == 2 || T == 3) {
                             writer.Write(BitConverter.ToInt32(reader.ReadBytes(4).crypt(), 0));
                         } else if (T == 4 || T == 5) {
-                            writer.Write(BitConverter.ToSingle(reader.ReadBytes(4).crypt(), 0));
+                            writer.Write(BitConverter.ToSingle(reader.ReadBytes(4).crypt(), 0).ToString(CultureInfo.InvariantCulture));
                         }
                     }
                 }

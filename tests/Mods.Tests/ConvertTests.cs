@@ -2,6 +2,8 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
+using System.Globalization;
 using Xunit;
 using Mods;
 
@@ -24,15 +26,19 @@ namespace Mods.Tests {
         }
 
         static readonly string csv = string.Join(Environment.NewLine,
-            "2,id,name", ",2,1", "1,10,plain", "2,-5,\"a,b \"\"c\"\"\"");
+            "2,id,name,f", ",2,1,4", "1,10,plain,1.5", "2,-5,\"a,b \"\"c\"\"\",-0.25");
 
         [Fact]
         public void CsvToCftAndBack() {
+            // floats keep their decimal point where the culture's is a comma
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
             byte[] cft = Convert(Encoding.UTF8.GetBytes(csv), ".CSV", ".cft");
             Assert.Equal(0x73 ^ 0x10, cft[0]);
             Assert.Equal(csv, Encoding.UTF8.GetString(Convert(cft, ".cft", ".csv")).TrimStart('\uFEFF'));
             // an LZMA-compressed table is decompressed first
             Assert.Equal(csv, Encoding.UTF8.GetString(Convert(Compress(cft), ".cft", ".csv")).TrimStart('\uFEFF'));
+            Thread.CurrentThread.CurrentCulture = culture;
         }
 
         [Fact]
