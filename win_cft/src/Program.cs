@@ -18,12 +18,12 @@ namespace win_cft
                 if (Path.GetExtension(args[path_num]).ToUpper() == ".CFT" && File.Exists(args[path_num]))//获取拓展名判断是否为 .cft 结尾
                 {
                     Console.WriteLine("解包：" + Path.GetFileName(args[path_num]));
-                    win_cft.Program.Export_cft(args[path_num]);
+                    Export_cft(args[path_num]);
                 }
                 else if (Path.GetExtension(args[path_num]).ToUpper() == ".CSV" && File.Exists(args[path_num]))//获取拓展名判断是否为 .csv 结尾
                 {
                     Console.WriteLine("打包：" + Path.GetFileName(args[path_num]));
-                    win_cft.Program.Import_cft(args[path_num]);
+                    Import_cft(args[path_num]);
                 }
             }
         }
@@ -60,25 +60,25 @@ namespace win_cft
             // The first CSV line holds the column count followed by the names. The second holds
             // the row count followed by the type codes. Import_cft reads both back from cell 0 of
             // those lines.
-            int tableRow = tempDataBinary.ReadInt32();//读取表头总列数
-            int tableSheet = tempDataBinary.ReadInt32();//读取表总行数
+            int tableColumns = tempDataBinary.ReadInt32();//读取表头总列数
+            int tableRows = tempDataBinary.ReadInt32();//读取表总行数
             ///写入表头
             //写入总列数
-            outputFileWriter.Write(tableRow.ToString());
+            outputFileWriter.Write(tableColumns.ToString());
             //写入表头(直接写入，分列符和无用0会在读取时处理)
-            for (int i = 0; i < tableRow; i++)
+            for (int i = 0; i < tableColumns; i++)
             {
                 List<byte> exportByte = new List<byte>();
-                byte write1;
-                while ((write1 = tempDataBinary.ReadByte()) != 0)
+                byte nameByte;
+                while ((nameByte = tempDataBinary.ReadByte()) != 0)
                 {
-                    exportByte.Add(write1);
+                    exportByte.Add(nameByte);
                 }
                 // Header names are stored in EUC-KR while cell text is UTF-16. Import_cft must
                 // keep this split so names round-trip.
-                string write2 = Encoding.GetEncoding("EUC-KR").GetString(exportByte.ToArray());
-                GetEscapeData(ref write2);
-                outputFileWriter.Write("," + write2);
+                string name = Encoding.GetEncoding("EUC-KR").GetString(exportByte.ToArray());
+                GetEscapeData(ref name);
+                outputFileWriter.Write("," + name);
                 // Each header name takes a fixed 64-byte slot: the name bytes, one zero
                 // terminator, then padding. After reading n bytes and the zero, skipping 63 - n
                 // more lands on the next slot. For example, a 5-byte name skips 58.
@@ -86,31 +86,31 @@ namespace win_cft
             }
             // The header area always holds 128 slots, so with 10 columns this skips 118 * 64 =
             // 7552 bytes. A table with more than 128 columns would make this offset negative.
-            tempDataBinary.BaseStream.Position += (128 - tableRow) * 64;//跳过表头的剩余列
+            tempDataBinary.BaseStream.Position += (128 - tableColumns) * 64;//跳过表头的剩余列
             //写入横行标识符
-            outputFileWriter.Write("\r\n{0}", tableSheet);
+            outputFileWriter.Write("\r\n{0}", tableRows);
             //读取列类型(既而跳过未定义内容)，并写入
-            int[] tableArray = new int[tableRow];
-            for (int i = 0; i < tableRow; i++)
+            int[] columnTypes = new int[tableColumns];
+            for (int i = 0; i < tableColumns; i++)
             {
-                tableArray[i] = tempDataBinary.ReadInt32();
-                outputFileWriter.Write(",{0}", tableArray[i]);
+                columnTypes[i] = tempDataBinary.ReadInt32();
+                outputFileWriter.Write(",{0}", columnTypes[i]);
             }
             // The type area also holds 128 entries of 4 bytes. The unused entries are skipped so
             // the first row starts right after them.
-            tempDataBinary.BaseStream.Position += (128 - tableRow) * 4;//跳过行头的剩余列
+            tempDataBinary.BaseStream.Position += (128 - tableColumns) * 4;//跳过行头的剩余列
             //写入换行
             outputFileWriter.Write("\r\n");
             //写入表体(换行)
-            for (int row = 0; row < tableSheet; row++)
+            for (int row = 0; row < tableRows; row++)
             {
-                int infoRow = tempDataBinary.ReadInt32();
-                outputFileWriter.Write(infoRow.ToString());//写入行标识符
-                for (int tab = 0; tab < tableRow; tab++)
+                int rowId = tempDataBinary.ReadInt32();
+                outputFileWriter.Write(rowId.ToString());//写入行标识符
+                for (int column = 0; column < tableColumns; column++)
                 {
                     // A type code other than 1 to 5 reads nothing and writes nothing for that
                     // cell. Later columns are then read from the wrong offset.
-                    switch (tableArray[tab])
+                    switch (columnTypes[column])
                     {
                         //string
                         case 1:
@@ -119,8 +119,7 @@ namespace win_cft
                             // bytes.
                             UInt16 strLength = tempDataBinary.ReadUInt16();
                             byte[] exportByte = tempDataBinary.ReadBytes(strLength);
-                            string strWrite = "";
-                            strWrite = Encoding.Unicode.GetString(exportByte);
+                            string strWrite = Encoding.Unicode.GetString(exportByte);
                             GetEscapeData(ref strWrite);
                             outputFileWriter.Write(",{0}", strWrite);
                             continue;
@@ -179,7 +178,7 @@ namespace win_cft
                     tempLine = tempLine + "\n" + line;
                 }
                 //分析非0判定为单元已无拓展行，生成新数据行
-                if (IfOddQuota(tempLine) == false)
+                if (IfOddQuote(tempLine) == false)
                 {
                     inputData.Add(AddNewDataLine(tempLine));
                     tempLine = "";
@@ -189,24 +188,23 @@ namespace win_cft
             sr.Close();
 
             //首行读取表头列数
-            int tableRow = int.Parse(inputData[0][0]);
+            int tableColumns = int.Parse(inputData[0][0]);
             //首列读取表总长度
-            int tableSheet = int.Parse(inputData[1][0]);
+            int tableRows = int.Parse(inputData[1][0]);
             //生成输出流
             MemoryStream outputDataStream = new MemoryStream();
             BinaryWriter outputDataBinary = new BinaryWriter(outputDataStream);
 
             //输出字符
             outputDataBinary.Write(new byte[] { 0x73, 0x75, 0x00, 0x00, 0x00, 0x00 });//6个字符
-            outputDataBinary.Write(tableRow);//下一个int32数据
-            outputDataBinary.Write(tableSheet);//同上
+            outputDataBinary.Write(tableColumns);//下一个int32数据
+            outputDataBinary.Write(tableRows);//同上
 
             //写入表头名称
-            for (int i = 1; i <= tableRow; i++)//由于最开始是空值需要 +1
+            for (int i = 1; i <= tableColumns; i++)//由于最开始是空值需要 +1
             {
                 //读取表头
-                byte[] name;
-                name = Encoding.GetEncoding("EUC-KR").GetBytes(inputData[0][i]);//字符转 byte
+                byte[] name = Encoding.GetEncoding("EUC-KR").GetBytes(inputData[0][i]);//字符转 byte
                 //写入表头名称
                 outputDataBinary.Write(name);
                 //划分文件数据
@@ -222,30 +220,30 @@ namespace win_cft
 
             }
             //写入剩余无用数据
-            outputDataBinary.Write(new byte[(128 - tableRow) * 64]);
+            outputDataBinary.Write(new byte[(128 - tableColumns) * 64]);
 
             //写入表头类型
-            int[] tabSet = new int[tableRow];
-            for (int i = 0; i < tableRow; i++)
+            int[] columnTypes = new int[tableColumns];
+            for (int i = 0; i < tableColumns; i++)
             {
-                tabSet[i] = int.Parse(inputData[1][i + 1]);//首行首列不读(由于首行首列不存储数据)
-                outputDataBinary.Write(tabSet[i]);
+                columnTypes[i] = int.Parse(inputData[1][i + 1]);//首行首列不读(由于首行首列不存储数据)
+                outputDataBinary.Write(columnTypes[i]);
             }
             //写入剩余无用数据
-            outputDataBinary.Write(new byte[(128 - tableRow) * 4]);
+            outputDataBinary.Write(new byte[(128 - tableColumns) * 4]);
 
             //写入文件内容
-            for (int row = 2; row < tableSheet + 2; row++)//剔除首行首列与表头
+            for (int row = 2; row < tableRows + 2; row++)//剔除首行首列与表头
             {
                 outputDataBinary.Write(int.Parse(inputData[row][0]));
 
                 //写入文件内容
-                for (int tab = 0; tab < tableRow; tab++)
+                for (int column = 0; column < tableColumns; column++)
                 {
-                    switch (tabSet[tab])
+                    switch (columnTypes[column])
                     {
                         case 1:
-                            byte[] wString = Encoding.Unicode.GetBytes(inputData[row][tab + 1]);
+                            byte[] wString = Encoding.Unicode.GetBytes(inputData[row][column + 1]);
                             // The length is written in bytes, not characters. A cell of over 32767
                             // characters gets a truncated length here.
                             outputDataBinary.Write((UInt16)wString.Length);
@@ -253,11 +251,11 @@ namespace win_cft
                             continue;
                         case 2:
                         case 3:
-                            outputDataBinary.Write(int.Parse(inputData[row][tab + 1]));
+                            outputDataBinary.Write(int.Parse(inputData[row][column + 1]));
                             continue;
                         case 4:
                         case 5:
-                            outputDataBinary.Write(float.Parse(inputData[row][tab + 1], CultureInfo.InvariantCulture));
+                            outputDataBinary.Write(float.Parse(inputData[row][column + 1], CultureInfo.InvariantCulture));
                             continue;
                     }
                 }
@@ -284,25 +282,25 @@ namespace win_cft
         /// <summary>
         /// 若含有  , " \n  改为转义字符输出 " 号和匹配头尾 \n 号
         /// </summary>
-        /// <param name="initialDate">初始数据</param>
-        public static void GetEscapeData(ref string initialDate)
+        /// <param name="initialData">初始数据</param>
+        public static void GetEscapeData(ref string initialData)
         {
-            if (initialDate.Contains(',') || initialDate.Contains('\"') || initialDate.Contains('\r') || initialDate.Contains('\n'))
+            if (initialData.Contains(',') || initialData.Contains('\"') || initialData.Contains('\r') || initialData.Contains('\n'))
             {
                 // Fields with a comma, quote, CR or LF are quoted, and inner quotes are doubled. This
                 // matches what AddNewDataLine and GetHandleData undo on import.
-                initialDate = string.Format("\"{0}\"", initialDate.Replace("\"", "\"\""));
+                initialData = string.Format("\"{0}\"", initialData.Replace("\"", "\"\""));
             }
         }
 
         /// <summary>
         /// 转义字符处理
         /// </summary>
-        /// <param name="handleDate">带处理数据</param>
+        /// <param name="handleData">带处理数据</param>
         /// <returns>返回去转义字符后数据</returns>
-        public static string GetHandleData(string handleDate)
+        public static string GetHandleData(string handleData)
         {
-            if (handleDate == "")
+            if (handleData == "")
             {
                 return "";
             }
@@ -310,16 +308,16 @@ namespace win_cft
             // An odd run of leading quotes means the cell itself is quoted. The outer pair is
             // removed and each doubled quote becomes a single quote. The else branch strips any
             // cell that starts with a quote in the same way.
-            if (win_cft.Program.IfOddStartQuota(handleDate))
+            if (IfOddStartQuote(handleData))
             {
-                return handleDate.Substring(1, handleDate.Length - 2).Replace("\"\"", "\"");
-            }else if (handleDate[0] == '\"')
+                return handleData.Substring(1, handleData.Length - 2).Replace("\"\"", "\"");
+            }else if (handleData[0] == '\"')
             {
-                handleDate = handleDate.Substring(1, handleDate.Length - 2).Replace("\"\"", "\"");
-                return handleDate;//返回去转义字符后数据
+                handleData = handleData.Substring(1, handleData.Length - 2).Replace("\"\"", "\"");
+                return handleData;//返回去转义字符后数据
             }
 
-            return handleDate;//返回原值
+            return handleData;//返回原值
         }
 
         /// <summary>
@@ -348,7 +346,7 @@ namespace win_cft
                     // The comma consumed by Split is put back between the rejoined pieces.
                     tempStr = tempStr + "," + dataArray[i];
                     //单元状态检测
-                    if (win_cft.Program.IfOddEndQuota(dataArray[i]))
+                    if (IfOddEndQuote(dataArray[i]))
                     {
                         list.Add(GetHandleData(tempStr));//加入数据
                         tempStatus = false;//设置为没有暂存数据
@@ -357,10 +355,10 @@ namespace win_cft
                 else
                 {
                     //单元状态检测
-                    if (win_cft.Program.IfOddStartQuota(dataArray[i]))
+                    if (IfOddStartQuote(dataArray[i]))
                     {
                         //若单元检测符合带转义字符单元
-                        if (win_cft.Program.IfOddEndQuota(dataArray[i].Substring(1)))
+                        if (IfOddEndQuote(dataArray[i].Substring(1)))
                         {
                             // A cell such as "x" opens and closes in one piece. The opening quote
                             // can't close it too, so a lone " or """ piece is joined to the next.
@@ -387,21 +385,21 @@ namespace win_cft
         /// </summary>
         /// <param name="dataLine">待查询内容</param>
         /// <returns>返回值</returns>
-        public static bool IfOddQuota(string dataLine)
+        public static bool IfOddQuote(string dataLine)
         {
             //初始为 0 位置
-            int quotaCount = 0;
+            int quoteCount = 0;
             //遍历数据
             foreach (var item in dataLine)
             {
                 if (item == '\"')//如果符合条件 " 号
                 {
-                    quotaCount++;
+                    quoteCount++;
                 }
             }
             // Odd means at least one quote is still open. Doubled escaped quotes cancel out in
             // this count.
-            if ((quotaCount % 2) == 1)//若为奇数返回 true
+            if ((quoteCount % 2) == 1)//若为奇数返回 true
             {
                 return true;
             }
@@ -416,10 +414,10 @@ namespace win_cft
         /// </summary>
         /// <param name="dataCell">待查询内容</param>
         /// <returns>返回值</returns>
-        public static bool IfOddStartQuota(string dataCell)
+        public static bool IfOddStartQuote(string dataCell)
         {
             //初始为 0 位置
-            int quotaCount = 0;
+            int quoteCount = 0;
             //遍历数据
             foreach (var item in dataCell)
             {
@@ -429,9 +427,9 @@ namespace win_cft
                 }
                 // Only the leading run of quotes is counted. A run of odd length means an opening
                 // quote, because escaped quotes come in pairs.
-                quotaCount++;
+                quoteCount++;
             }
-            if ((quotaCount % 2) == 1)//若为奇数返回 true
+            if ((quoteCount % 2) == 1)//若为奇数返回 true
             {
                 return true;
             }
@@ -446,10 +444,10 @@ namespace win_cft
         /// </summary>
         /// <param name="dataCell">待查询内容</param>
         /// <returns>返回值</returns>
-        public static bool IfOddEndQuota(string dataCell)
+        public static bool IfOddEndQuote(string dataCell)
         {
             //初始为 0 位置
-            int quotaCount = 0;
+            int quoteCount = 0;
             //遍历数据--倒序
             for (int i = dataCell.Length - 1; i >= 0; i--)
             {
@@ -457,11 +455,11 @@ namespace win_cft
                 {
                     break;
                 }
-                // This mirrors IfOddStartQuota from the end of the cell. An odd trailing run means
+                // This mirrors IfOddStartQuote from the end of the cell. An odd trailing run means
                 // a closing quote.
-                quotaCount++;
+                quoteCount++;
             }
-            if ((quotaCount % 2) == 1)//若为奇数返回 true
+            if ((quoteCount % 2) == 1)//若为奇数返回 true
             {
                 return true;
             }
