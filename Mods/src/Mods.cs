@@ -40,7 +40,7 @@ namespace Mods {
         private static IEnumerable<FileConverter> xmods = getAll();
         
         static SevenZip.CoderPropID[] propIDs = { SevenZip.CoderPropID.Algorithm, SevenZip.CoderPropID.DictionarySize, SevenZip.CoderPropID.NumFastBytes, SevenZip.CoderPropID.MatchFinder, SevenZip.CoderPropID.LitContextBits, SevenZip.CoderPropID.LitPosBits, SevenZip.CoderPropID.PosStateBits, };
-        static object[] properties = { (Int32)(2), (Int32)(1 << 24), (Int32)(128), "bt4", (Int32)(3), (Int32)(0), (Int32)(2), };
+        static object[] properties = { 2, 1 << 24, 128, "bt4", 3, 0, 2, };
 
         public static bool Compress(this Stream sin, Stream sout) {
             bool r = false;
@@ -73,7 +73,7 @@ namespace Mods {
                 for (int i = 0; i < 8; i++) {
                     int v = sin.ReadByte();
                     if (v < 0) { return r; }
-                    fileLength |= ((Int64)(byte)v) << (8 * i);
+                    fileLength |= ((Int64)v) << (8 * i);
                 }
                 decoder.SetDecoderProperties(properties);
                 long compressedSize = sin.Length - sin.Position;
@@ -87,7 +87,7 @@ namespace Mods {
             return r;
         }
 
-        private static bool lzma(this byte[] bytes) { return bytes.Length >= 5 && (bytes[0] == (byte)0x5D && bytes[1] == 0 && bytes[2] == 0 && bytes[3] == 0 && bytes[4] == 1); } //5 bytes -> 93 0 0 0 1
+        private static bool lzma(this byte[] bytes) { return bytes.Length >= 5 && (bytes[0] == 0x5D && bytes[1] == 0 && bytes[2] == 0 && bytes[3] == 0 && bytes[4] == 1); } //5 bytes -> 93 0 0 0 1
 
         public static IEnumerable<FileConverter> getAll() {
             return AppDomain.CurrentDomain.GetAssemblies().SelectMany(x => x.GetTypes()).Where(x => typeof(FileConverter).IsAssignableFrom(x) && !x.IsInterface && !x.IsAbstract).Select<Type, object>(Activator.CreateInstance).OfType<FileConverter>();
