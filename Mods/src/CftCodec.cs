@@ -159,33 +159,33 @@ namespace Mods {
                 writer.Write(Environment.NewLine);
 
                 reader.BaseStream.Seek(offset.columnType, SeekOrigin.Begin);
-                List<int> C = new List<int>(); //type
+                List<int> types = new List<int>();
                 for (int i = 0; i < cCol; i++) {
                     writer.Write(delimiter);
                     int t = BitConverter.ToInt32(reader.ReadBytes(4).crypt(), 0);
-                    C.Add(t);
+                    types.Add(t);
                     writer.Write(t);
                 }
 
                 reader.BaseStream.Seek(offset.RowsOffset, SeekOrigin.Begin);
-                int R, T;
-                for (int i = 0; i++ < cRow && (R = BitConverter.ToInt32(reader.ReadBytes(4).crypt(), 0)) != -1;) {
+                int id, type;
+                for (int i = 0; i++ < cRow && (id = BitConverter.ToInt32(reader.ReadBytes(4).crypt(), 0)) != -1;) {
                     writer.Write(Environment.NewLine);
-                    writer.Write(R);
+                    writer.Write(id);
                     for (int ii = 0; ii < cCol; ii++) {
                         writer.Write(delimiter);
-                        if ((T = C[ii]) == 1) {
-                            int L = BitConverter.ToInt16(reader.ReadBytes(2).crypt(), 0);
-                            if (L != 0) {
-                                string s = Encoding.Unicode.GetString(reader.ReadBytes(L).crypt());
+                        if ((type = types[ii]) == 1) {
+                            int length = BitConverter.ToInt16(reader.ReadBytes(2).crypt(), 0);
+                            if (length != 0) {
+                                string s = Encoding.Unicode.GetString(reader.ReadBytes(length).crypt());
                                 if (s.Contains(delimiter) || s.Contains('"') || s.Contains('\r') || s.Contains('\n')) {
                                     s = String.Format("\"{0}\"", Regex.Replace(s, "\"", "\"\""));
                                 }
                                 writer.Write(s);
                             }
-                        } else if (T == 2 || T == 3) {
+                        } else if (type == 2 || type == 3) {
                             writer.Write(BitConverter.ToInt32(reader.ReadBytes(4).crypt(), 0));
-                        } else if (T == 4 || T == 5) {
+                        } else if (type == 4 || type == 5) {
                             writer.Write(BitConverter.ToSingle(reader.ReadBytes(4).crypt(), 0).ToString(CultureInfo.InvariantCulture));
                         }
                     }
