@@ -18,8 +18,8 @@ namespace Mods {
                 ushort[] wh = { reader.ReadUInt16(), reader.ReadUInt16() };
                 using (Bitmap img = new Bitmap(wh[0], wh[1])) {
                     reader.BaseStream.Seek(26, SeekOrigin.Begin); // Type: 3-RGBA|4-DTX1|5-DTX3|6-DTX5
-                    byte T = reader.ReadByte(); reader.BaseStream.Seek(164, SeekOrigin.Begin);
-                    if (T == (byte)Type.RGBA) { //RGBA
+                    byte type = reader.ReadByte(); reader.BaseStream.Seek(164, SeekOrigin.Begin);
+                    if (type == (byte)Type.RGBA) { //RGBA
                         for (int y = 0; y < wh[1]; y++) {
                             for (int x = 0; x < wh[0]; x++) {
                                 byte[] rgbaB = reader.ReadBytes(4);
@@ -28,25 +28,25 @@ namespace Mods {
                                 }
                             }
                         }
-                    } else if (T == (byte)Type.DTX1) { //DXT1
+                    } else if (type == (byte)Type.DTX1) { //DXT1
                         int cBlocks = (wh[0] + 3) / 4;
-                        for (int ii = (wh[1] + 3) / 4, i = 0; i < ii; i++) {
-                            for (int iii = 0; iii < cBlocks; iii++) {
-                                DecompressDTX1(reader, iii, i, cBlocks, img);
+                        for (int rBlocks = (wh[1] + 3) / 4, y = 0; y < rBlocks; y++) {
+                            for (int x = 0; x < cBlocks; x++) {
+                                DecompressDTX1(reader, x, y, cBlocks, img);
                             }
                         }
-                    } else if (T == (byte)Type.DTX3) { //DXT3
+                    } else if (type == (byte)Type.DTX3) { //DXT3
                         int cBlocks = (wh[0] + 3) / 4;
-                        for (int ii = (wh[1] + 3) / 4, i = 0; i < ii; i++) {
-                            for (int iii = 0; iii < cBlocks; iii++) {
-                                DecompressDTX3(reader, iii, i, cBlocks, img, alpha);
+                        for (int rBlocks = (wh[1] + 3) / 4, y = 0; y < rBlocks; y++) {
+                            for (int x = 0; x < cBlocks; x++) {
+                                DecompressDTX3(reader, x, y, cBlocks, img, alpha);
                             }
                         }
-                    } else if (T == (byte)Type.DTX5) { //DXT5
+                    } else if (type == (byte)Type.DTX5) { //DXT5
                         int cBlocks = (wh[0] + 3) / 4;
-                        for (int ii = (wh[1] + 3) / 4, i = 0; i < ii; i++) {
-                            for (int iii = 0; iii < cBlocks; iii++) {
-                                DecompressDTX5(reader, iii, i, wh[0], img, alpha);
+                        for (int rBlocks = (wh[1] + 3) / 4, y = 0; y < rBlocks; y++) {
+                            for (int x = 0; x < cBlocks; x++) {
+                                DecompressDTX5(reader, x, y, wh[0], img, alpha);
                             }
                         }
                     }
@@ -148,13 +148,13 @@ namespace Mods {
                         } else if (idx == 1) {
                             pixelAlpha = a1;
                         } else if (a0 > a1) {
-                            pixelAlpha = (byte)(((8 - (idx)) * a0 + (idx - 1) * a1) / 7);
+                            pixelAlpha = (byte)(((8 - idx) * a0 + (idx - 1) * a1) / 7);
                         } else if (idx == 6) {
                             pixelAlpha = 0;
                         } else if (idx == 7) {
                             pixelAlpha = 255;
                         } else {
-                            pixelAlpha = (byte)(((6 - (idx)) * a0 + (idx - 1) * a1) / 5);
+                            pixelAlpha = (byte)(((6 - idx) * a0 + (idx - 1) * a1) / 5);
                         }
                     }
 
