@@ -33,7 +33,7 @@ namespace Mods {
         /// <param name="stream">データストリーム</param>
         /// <param name="mode">読み込みか書き込みか</param>
         /// <param name="isCrypt">暗号化・複合化を行うか</param>
-        public LTCompressed(System.IO.Stream stream, LTMode mode, bool isCrypt = false) {
+        public LTCompressed(Stream stream, LTMode mode, bool isCrypt = false) {
             this.bit = new LTBit(stream, mode, isCrypt);
 
             if (mode == LTMode.Write) {
@@ -171,7 +171,7 @@ namespace Mods {
 
         public void Dispose() {
             Dispose(true);
-            System.GC.SuppressFinalize(this);
+            GC.SuppressFinalize(this);
         }
 
         protected virtual void Dispose(bool disposing) {
